@@ -13,9 +13,9 @@ using System.Drawing.Imaging;
 using System.Drawing;
 using System.Security.Cryptography;
 
-using SysaLix.Imaging;
-using SysaLix.Common;
-using SysaLix.Log;
+using LeBaiTu.Imaging;
+using LeBaiTu.Common;
+using LeBaiTu.Log;
 
 namespace Utility
 {
@@ -388,7 +388,7 @@ namespace Utility
 			}
 			// The output size comes from Size alone. The crop therefore has those exact dimensions
 			// no matter where Center lies in the source.
-			SysaLix.Imaging.BitmapData subDIB = new SysaLix.Imaging.BitmapData(Size.Width, Size.Height, PixelFormatInfo.BGR_8U, true);
+			LeBaiTu.Imaging.BitmapData subDIB = new LeBaiTu.Imaging.BitmapData(Size.Width, Size.Height, PixelFormatInfo.BGR_8U, true);
 
 
 			// The destination is filled around Center with rotation Angle. Only widths and heights
@@ -479,7 +479,7 @@ namespace Utility
 		{
 			// The output takes the ROI size but copies the pixel format of the source, and it is
 			// filled by the grey crop routines.
-			SysaLix.Imaging.BitmapData stbmpGray8 = new SysaLix.Imaging.BitmapData(ROI.Width, ROI.Height, bitmapData.PixelFormat, true);
+			LeBaiTu.Imaging.BitmapData stbmpGray8 = new LeBaiTu.Imaging.BitmapData(ROI.Width, ROI.Height, bitmapData.PixelFormat, true);
 
 			if (Math.Abs(Angle) < 0.01)
 			{
