@@ -47,6 +47,8 @@ namespace Tests
             using (var cad = Cad())
             using (var mask = Draw.Gray(80, 60, (x, y) => 255))
             using (var sample = Sample())
+            // The same sample in colour: copper (B, G, R) = (40, 80, 200) on green (20, 60, 20).
+            using (var dib = Draw.Image(60, 40, PixelFormatInfo.BGR_8U, (x, y, c) => Draw.At(sample, x, y) > 0 ? new byte[] { 40, 80, 200 }[c] : new byte[] { 20, 60, 20 }[c]))
             {
                 var found = Find(cad, mask, sample);
                 Assert.True(found.Success);
@@ -60,7 +62,8 @@ namespace Tests
                 Assert.Equal(0.3f, cut.Reliability, 3);
 
                 var @params = new InspectParams { Line_ConvexPix = 10, ResidualLength = 10 };
-                Algorithm.Inspect(cad, mask, sample, new LayerColorSet(new LayerColorInfo { ID = 1, V1 = 255 }), found.Flaws, @params, found.Pos,
+                var copper = new LayerColorInfo { ID = 1, V1 = 40, V2 = 80, V3 = 200, err1 = 30, err2 = 30, err3 = 30 };
+                Algorithm.Inspect(cad, mask, dib, new LayerColorSet(copper), found.Flaws, @params, found.Pos,
                     5, 20, out Flaw[] flaws, new int[100], false, false, Array.Empty<int>(), 0, 0);
                 Assert.Equal(2, flaws.Length);
                 var gap = flaws.Single(f => f.Type == FlawType.线路缺口_像素);

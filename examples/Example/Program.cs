@@ -95,6 +95,7 @@ internal static class Program
         {
             Tools.getLayerFromDIB(sample, sampleGray, Copper.V1, Copper.V2, Copper.V3, Copper.Err1, Copper.Err2, Copper.Err3, false);
             using (var block = Tools.getSubGray(sampleGray, blockRoi))
+            using (var colourBlock = Tools.getSubDIB(sample, new Point(blockRoi.X + blockRoi.Width / 2, blockRoi.Y + blockRoi.Height / 2), blockRoi.Size, 0))
             {
                 var found = Algorithm.FindSuspectedFlaws(blockCad, blockCadMask, block, block, blockSampleMask, 10, 2, 0.5f, 3, 3, 0, false, 100, false,
                     out Point posInCad, out float match, out SuspectedFlaw[] suspects, out int[] subOffset);
@@ -104,7 +105,8 @@ internal static class Program
                     return;
                 }
                 var @params = new InspectParams { Line_ConvexPix = 10, ResidualLength = 10 };
-                Algorithm.Inspect(blockCad, blockCadMask, block, new LayerColorSet(new LayerColorInfo { ID = 1, V3 = Copper.V3 }), suspects, @params, posInCad,
+                var copper = new LayerColorInfo { ID = 1, V1 = Copper.V1, V2 = Copper.V2, V3 = Copper.V3, err1 = Copper.Err1, err2 = Copper.Err2, err3 = Copper.Err3 };
+                Algorithm.Inspect(blockCad, blockCadMask, colourBlock, new LayerColorSet(copper), suspects, @params, posInCad,
                     5, 20, out Flaw[] flaws, subOffset, false, false, new int[0], 0, 0);
                 Console.WriteLine($"Placed at {posInCad} (match {match:F3}), {suspects.Length} suspects, {flaws.Length} flaws");
                 foreach (var flaw in flaws)

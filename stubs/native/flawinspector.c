@@ -3,8 +3,9 @@
  * libFlawInspector.so). The product's inspection engine is not rebuilt: findSuspectedFlaws places
  * the sample by normalised correlation and groups the copper (> 127) that differs from the CAD,
  * and inspect types each suspect as a line gap (线路缺口_像素, 201) or residual copper (残铜, 5)
- * by counting pixels against params[2] and params[8]. Left out: CUDA, sub-pixel placement, the
- * line, pad, hole, drill and ring rules, colour layers and weak-edge removal.
+ * by counting pixels against params[2] and params[8], taking a pixel of the colour sample as copper
+ * when it matches one of the layer's colours. Left out: CUDA, sub-pixel placement, the line, pad,
+ * hole, drill and ring rules and weak-edge removal.
  */
 #include <math.h>
 #include <stdlib.h>
@@ -221,6 +222,20 @@ int findSuspectedFlaws(u8 *cad, u8 *cadMask, int wc, int sc, int hc,
     return count;
 }
 
+/* Whether a BGR pixel is copper of one of num layer colours [ID, V1, V2, V3, err1, err2, err3]:
+ * with one non-zero V its channel must lie above it, else each channel within its err of its V. */
+static int is_copper(const u8 *p, const u8 *colors, int num)
+{
+    for (int i = 0; i < num; i++)
+    {
+        const u8 *c = colors + i * 7;
+        int set = (c[1] > 0) + (c[2] > 0) + (c[3] > 0), k = c[1] ? 0 : c[2] ? 1 : 2;
+        if (set == 1 ? p[k] > c[1 + k] : abs(p[0] - c[1]) <= c[4] && abs(p[1] - c[2]) <= c[5] && abs(p[2] - c[3]) <= c[6])
+            return 1;
+    }
+    return 0;
+}
+
 int inspect(u8 *cad, u8 *cadMask, int wc, int sc, int hc, u8 *sample, int ws, int ss, int hs, int posX, int posY,
             u8 *layerColors, int layerNum, float *params, int paramLen, float *suspects, int suspectNum, int ignoreRadius, int maxLineWidth,
             int *buff, int len, int *subOffset, char disableBrokenShortAtHole, float *lineParams, int lineParamLen,
@@ -235,7 +250,7 @@ int inspect(u8 *cad, u8 *cadMask, int wc, int sc, int hc, u8 *sample, int ws, in
             {
                 if (x < 0 || y < 0 || x >= ws || y >= hs || posX + x >= wc || posY + y >= hc)
                     continue;
-                int s = sample[y * ss + x] > 127, c = cad[(posY + y) * sc + posX + x] > 127;
+                int s = is_copper(sample + y * ss + x * 3, layerColors, layerNum), c = cad[(posY + y) * sc + posX + x] > 127;
                 missing += c && !s;
                 extra += s && !c;
             }
