@@ -223,7 +223,8 @@ int findSuspectedFlaws(u8 *cad, u8 *cadMask, int wc, int sc, int hc,
 }
 
 /* Whether a BGR pixel is copper of one of num layer colours [ID, V1, V2, V3, err1, err2, err3]:
- * with one non-zero V its channel must lie above it, else each channel within its err of its V. */
+ * with one non-zero V its channel must lie above it, else each channel within its err of its V.
+ * inspect gets the colours' byte count (7 a colour); the count of colours is the byte after them. */
 static int is_copper(const u8 *p, const u8 *colors, int num)
 {
     for (int i = 0; i < num; i++)
@@ -250,7 +251,7 @@ int inspect(u8 *cad, u8 *cadMask, int wc, int sc, int hc, u8 *sample, int ws, in
             {
                 if (x < 0 || y < 0 || x >= ws || y >= hs || posX + x >= wc || posY + y >= hc)
                     continue;
-                int s = is_copper(sample + y * ss + x * 3, layerColors, layerNum), c = cad[(posY + y) * sc + posX + x] > 127;
+                int s = is_copper(sample + y * ss + x * 3, layerColors, layerColors[layerNum]), c = cad[(posY + y) * sc + posX + x] > 127;
                 missing += c && !s;
                 extra += s && !c;
             }
