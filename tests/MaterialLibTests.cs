@@ -24,10 +24,10 @@ namespace Tests
             return new LayerItem(name, "top", cad, labelRect, false) { LayerColor = Red, OutBoxThumbnail = new Rectangle(10, 10, 180, 140) };
         }
 
-        /// <summary>The layer drawn at (20, 20) of a 240x200 colour sample, turned by 180° when asked.</summary>
-        private static IBitmapData Sample(Rectangle[] layer, bool turned = false) => Draw.Image(240, 200, PixelFormatInfo.BGR_8U, (x, y, c) =>
+        /// <summary>The layer drawn at (20, 20) of a 240x200 colour sample, turned by 180° when asked, enlarged by scale.</summary>
+        private static IBitmapData Sample(Rectangle[] layer, bool turned = false, int scale = 1) => Draw.Image(240 * scale, 200 * scale, PixelFormatInfo.BGR_8U, (x, y, c) =>
         {
-            int lx = turned ? 219 - x : x - 20, ly = turned ? 179 - y : y - 20;
+            int lx = turned ? 219 - x / scale : x / scale - 20, ly = turned ? 179 - y / scale : y / scale - 20;
             return (byte)(c < 2 ? 30 : Copper(layer, lx, ly) ? 220 : 40);
         });
 
@@ -110,6 +110,9 @@ namespace Tests
                 Assert.Equal(0f, res.OutBoxAngle);
                 Assert.True(res.BoardMatchResult[0].BoardMatchRate > 0.99f);
                 Assert.Equal(new[] { 40, 220 }, new[] { res.BoardDarkness, res.BoardBrightness });
+                // 0 means no limit on the parallel correlation.
+                lib.CoefParallelism = 0;
+                Assert.Equal("A/top", lib.ClassifySample(sample, 128, null, false, null, CancellationToken.None).Data.FullName);
             }
         }
 
@@ -128,6 +131,14 @@ namespace Tests
                 Assert.True(result.Data.BoardMatchResult[0].LabelMatchRate > 0.9f);
                 Assert.Equal("L0T A-T0P 01", result.Data.BoardMatchResult[0].LabelText);
                 Assert.Equal(1, reader.Reads);
+            }
+            // A sample four times the CAD's scale, shrunk back by the scale ratios: the label is still found.
+            using (var lib = Library(withLabel: true))
+            using (var sample = Sample(LayerA, turned: true, scale: 4))
+            {
+                lib.ScaleRatioX = lib.ScaleRatioY = 0.25f;
+                var result = lib.ClassifySample(sample, 128, new LabelReader(), true, null, CancellationToken.None);
+                Assert.True(result.Data.BoardMatchResult[0].OcrMatched);
             }
         }
 
@@ -170,6 +181,15 @@ namespace Tests
                 Assert.Equal(0, Array.IndexOf(rates, rates.Max()));
                 Assert.True(rates[0] > 0.99f);
                 Assert.Equal(-1, lib.SpecifySample(sample, 128, "C/top", SpecifiedRotation.Rotation0, null, CancellationToken.None).Code);
+            }
+            // With scale ratios, a fixed rotation gives the outline ClassifySample gives.
+            using (var lib = Library())
+            using (var sample = Sample(LayerA, scale: 4))
+            {
+                lib.ScaleRatioX = lib.ScaleRatioY = 0.25f;
+                var classified = lib.ClassifySample(sample, 128, null, false, null, CancellationToken.None);
+                var specified = lib.SpecifySample(sample, 128, "A/top", SpecifiedRotation.Rotation0, null, CancellationToken.None);
+                Assert.Equal(classified.Data.OutBoxThumbnail, specified.Data.OutBoxThumbnail);
             }
         }
     }

@@ -481,7 +481,7 @@ namespace Utility
             int[] array = _scaleLevels;
             ParallelOptions parallelOptions = new ParallelOptions()
             {
-                MaxDegreeOfParallelism = CoefParallelism,
+                MaxDegreeOfParallelism = CoefParallelism > 0 ? CoefParallelism : -1,
                 CancellationToken = cancellationToken
             };
             SortedList<double, CoefMatchResult> coef_matches = new SortedList<double, CoefMatchResult>(DefaultComparer<double>.Desc);
@@ -607,9 +607,8 @@ namespace Utility
                         if (!actionResult.Success)
                             return ActionResultValue<BoardMatchResult[]>.CreateFault(actionResult.Code, actionResult.Message, actionResult.Exception);
                         leftResults[i] = actionResult.Data;
-                        // The rescale offset is added to the refined outline here, in the Auto
-                        // branch only. The fixed-rotation branch returns the outline in rescaled
-                        // coordinates.
+                        // The rescale offset is added to the refined outline here and in the
+                        // fixed-rotation branch, so both return it in original coordinates.
                         leftResults[i].OutBox = new Rectangle((int)Math.Round(leftResults[i].OutBox.X + offsetXY.X), (int)Math.Round(leftResults[i].OutBox.Y + offsetXY.Y), leftResults[i].OutBox.Width, leftResults[i].OutBox.Height);
                         float tempValue = leftResults[i].BoardMatchRate;
                         while (leftIndex.ContainsKey(tempValue))
@@ -643,6 +642,8 @@ namespace Utility
                             throw new ArgumentOutOfRangeException(nameof(rotation), $"{rotation}");
                     }
                     ActionResultValue<BoardMatchResult> actionResult = OutboxTuning(layerItem, outBox2, tempAngle, colorExtractContext, promotePrecise);
+                    if (actionResult.Success)
+                        actionResult.Data.OutBox = new Rectangle((int)Math.Round(actionResult.Data.OutBox.X + offsetXY.X), (int)Math.Round(actionResult.Data.OutBox.Y + offsetXY.Y), actionResult.Data.OutBox.Width, actionResult.Data.OutBox.Height);
                     return !actionResult.Success ? ActionResultValue<BoardMatchResult[]>.CreateFault(actionResult.Code, actionResult.Message, actionResult.Exception) : ActionResultValue<BoardMatchResult[]>.CreateSuccess(new BoardMatchResult[] { actionResult.Data });
                 }
             }
@@ -678,7 +679,7 @@ namespace Utility
                     return ActionResultValue<BoardMatchResult>.CreateFault(-101, "CancellationRequested");
                 }
                 //获取料号区匹配结果
-                ActionResultValue<BoardLabelOcrResult> labelResult = LabelOcr(layerItem, dtSampleAdjust, ocrProvider, matchResult.Data[i]);
+                ActionResultValue<BoardLabelOcrResult> labelResult = LabelOcr(layerItem, dtSampleAdjust, ocrProvider, matchResult.Data[i], offsetXY);
                 // A failed label read leaves that rotation out of the label comparison without
                 // ending the loop.
                 if (!labelResult.Success)
@@ -719,11 +720,11 @@ namespace Utility
         }
 
         /// <summary>
-        /// Maps the layer's label region into the sample using the match's outline and angle, crops
-        /// it, scores it against the stored label image, and passes the crop to OCR. The score and
-        /// any recognised text are returned.
+        /// Maps the layer's label region into the rescaled sample using the match's outline (less the
+        /// rescale offset) and angle, crops it, scores it against the stored label image, and passes
+        /// the crop to OCR. The score and any recognised text are returned.
         /// </summary>
-        private ActionResultValue<BoardLabelOcrResult> LabelOcr(LayerItem layerItem, IBitmapData dtSample, IOcrProvider ocrProvider, BoardMatchResult boardMatchResult)
+        private ActionResultValue<BoardLabelOcrResult> LabelOcr(LayerItem layerItem, IBitmapData dtSample, IOcrProvider ocrProvider, BoardMatchResult boardMatchResult, PointF offsetXY)
         {
             if (layerItem.IsDisposed)
                 return ActionResultValue<BoardLabelOcrResult>.CreateFault(-99, "Disposed");
@@ -735,7 +736,9 @@ namespace Utility
             //旋转后的mark点source大小
             LeBaiTu.Imaging.BitmapData markInfo = layerItem.LabelImage;
 
-            OutBox _outbox = layerItem.GetLabelRectInSample(boardMatchResult.OutBox, boardMatchResult.OutBoxAngle);
+            Rectangle sampleOutBox = boardMatchResult.OutBox;
+            sampleOutBox.Offset(-(int)Math.Round(offsetXY.X), -(int)Math.Round(offsetXY.Y));
+            OutBox _outbox = layerItem.GetLabelRectInSample(sampleOutBox, boardMatchResult.OutBoxAngle);
             Rectangle labelRect = _outbox.ROI;
             // For example, a label ROI of (500, 300, 120, 40) becomes (350, 150, 420, 340) before
             // it is clipped to the image bounds.
