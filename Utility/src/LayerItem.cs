@@ -154,17 +154,17 @@ namespace Utility
             }
 
             // 根据系数表提取用于访问特征检查的缩略图
-            using (IBitmapData dataTCoef = Processor.CvLut<Gray_8U>(ThumbGray8Src, LutTableCoef))
+            using (IBitmapData coefGray8 = Processor.CvLut<Gray_8U>(ThumbGray8Src, LutTableCoef))
             {
-                foreach (var item in scaleLevels)
+                foreach (var scaleLevel in scaleLevels)
                 {
                     // A level above 1 shrinks by 1/level with area interpolation; for example,
                     // level 20 turns 1000x800 into 50x40. A level of 1 or less keeps a full-size
                     // clone.
-                    if (item > 1)
-                        _thumbnails.Add(item, new Thumbnail(Processor.CvResize(dataTCoef, 1f / item, 1f / item, InterpolationFlags.Area), item));
+                    if (scaleLevel > 1)
+                        _thumbnails.Add(scaleLevel, new Thumbnail(Processor.CvResize(coefGray8, 1f / scaleLevel, 1f / scaleLevel, InterpolationFlags.Area), scaleLevel));
                     else
-                        _thumbnails.Add(item, new Thumbnail(dataTCoef.CloneData(true), item));
+                        _thumbnails.Add(scaleLevel, new Thumbnail(coefGray8.CloneData(true), scaleLevel));
                 }
                 int padding = GetPadding();
                 // A padding of 200 gives a MarginWidth of 100.
@@ -184,9 +184,9 @@ namespace Utility
         }
         private int GetPadding()
         {
-            int fromWidth = 500;
+            int searchSize = 500;
             // Only the top-left corner, at most 500x500, is searched for the outer box.
-            using (var src = ThumbGray8Src.CreateSubRef(0, 0, Math.Min(fromWidth, ThumbGray8Src.Width), Math.Min(fromWidth, ThumbGray8Src.Height)))
+            using (var src = ThumbGray8Src.CreateSubRef(0, 0, Math.Min(searchSize, ThumbGray8Src.Width), Math.Min(searchSize, ThumbGray8Src.Height)))
             {
                 Tools.getOutBox(src.Scan0, src.Width, src.Stride, src.Height, 200, out Rectangle box, out float angle);
                 if (box.Width < 1 || box.Height < 1)
