@@ -63,7 +63,7 @@ namespace FlawInspector
             var buffVal = new int[maxFlawNum * 6];
             var posInCADFromCuda = new int[2];
             var flawNum = DllInvoke.findSuspectedFlaws(grayCad.Scan0, grayCadMask.Scan0, grayCad.Width, grayCad.Stride, grayCad.Height, graySample.Scan0, graySample2.Scan0,
-                (graySampleMask != null ? graySampleMask.Scan0 : System.IntPtr.Zero),
+                (graySampleMask != null ? graySampleMask.Scan0 : IntPtr.Zero),
                 graySample.Width, graySample.Stride, graySample.Height,
                 searchRange, margin, minMatch, posInCADFromCuda, ref maxMatch, mergeRadius, sameTypeIgnoreRadius, maskExpandTimes,
                 enableSelectedMask, buffVal, buffVal.Length, buffSubOffset, noSearchAcc);
@@ -106,18 +106,18 @@ namespace FlawInspector
             }
 
             var lineParams = @params.GetLineParamsArray(out var lineParamsLen);
-            var arr = @params.GetParamsArray();
+            var paramsArray = @params.GetParamsArray();
 
             // 每个缺陷返回1个类型码，6个flaws参数
             var buffVal = new int[(suspected.Length + 100) * 7];
-            var falwNum = DllInvoke.inspect(grayCad.Scan0, grayCadMask.Scan0, grayCad.Width, grayCad.Stride, grayCad.Height, dibSample.Scan0, dibSample.Width, dibSample.Stride,
+            var flawNum = DllInvoke.inspect(grayCad.Scan0, grayCadMask.Scan0, grayCad.Width, grayCad.Stride, grayCad.Height, dibSample.Scan0, dibSample.Width, dibSample.Stride,
                 dibSample.Height, posInCad.X, posInCad.Y,
-                layerColor, layerColor.Length - 1, arr, arr.Length, suspectedFlaws, suspected.Length, ignoreRadius, maxLineWidth, buffVal, buffVal.Length, subOffset,
+                layerColor, layerColor.Length - 1, paramsArray, paramsArray.Length, suspectedFlaws, suspected.Length, ignoreRadius, maxLineWidth, buffVal, buffVal.Length, subOffset,
                 disableBrokenShortAtHole, lineParams, lineParamsLen, new[] { posInCad.X, posInCad.Y }, drillInfo, drillCount,
                 enableDrillDetect ? 1 : 0, edgeExtendContrast);
 
-            flaws = new Flaw[falwNum];
-            for (int i = 0; i < falwNum; i++)
+            flaws = new Flaw[flawNum];
+            for (int i = 0; i < flawNum; i++)
             {
                 flaws[i].Type = (FlawType)buffVal[i * 7 + 0];
                 flaws[i].FlawValue = buffVal[i * 7 + 1] / 100f;
@@ -178,8 +178,8 @@ namespace FlawInspector
                 blockSampleMask = new BitmapData(sampleBlockRoi.Width, sampleBlockRoi.Height, PixelFormatInfo.Gray_8U, true);
             }
 
-            blockMaskCad.Clear((byte)(255));
-            blockSampleMask.Clear((byte)(255));
+            blockMaskCad.Clear((byte)255);
+            blockSampleMask.Clear((byte)255);
 
 
             //计算cad的偏移量...rotate
@@ -279,8 +279,8 @@ namespace FlawInspector
                 new[] { (int)vertA.X, (int)vertA.Y, (int)vertB.X, (int)vertB.Y, (int)vertC.X, (int)vertC.Y, (int)vertD.X, (int)vertD.Y },
                 new int[] { 4 }, 1, Array.Empty<int>(),
                 Array.Empty<int>(), 0, blockSampleMask.Scan0, blockSampleMask.Width, blockSampleMask.Stride, blockSampleMask.Height,
-                (float)(sampleBlockRoi.X + sampleBlockRoi.Width / 2f),
-                (float)(sampleBlockRoi.Y + sampleBlockRoi.Height / 2f), 0);
+                sampleBlockRoi.X + sampleBlockRoi.Width / 2f,
+                sampleBlockRoi.Y + sampleBlockRoi.Height / 2f, 0);
         }
 
         public static void CADBlock2Global(PointF CADBlockCenter, float CADBlockAngle, Size blockSize, ref PointF coord)

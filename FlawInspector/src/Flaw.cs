@@ -165,7 +165,7 @@ namespace FlawInspector
         /// </summary>
         public float[] GetParamsArray()
         {
-            var arr = new[]
+            return new[]
             {
                 Line_ConvexRatio, // 粗线路凸起缺口比例，比如0.3的意思是粗线路缺口应该小于（线宽-0.3像素），即发现缺口面积大于(线宽-0.3像素）的乘积就报错缺口（相对线宽）
                 Line_ConcaveRatio, // 粗线路针孔比例，比如0.4的意思是针孔的长度要大于半个线宽-0.4能报针孔， 例如5像素线宽的粗线路，线路中的针孔如果大于1.1就报针孔。（相对线宽）
@@ -201,7 +201,6 @@ namespace FlawInspector
                 IsoStall_LargePix, // 检测大小隔离圈像素判定
                 IsoStall_SmallPix, // 检测大小隔离圈像素判定
             };
-            return arr;
         }
 
         public unsafe float[] GetLineParamsArray(out int len)
@@ -214,12 +213,12 @@ namespace FlawInspector
 
             len = LineParamsExt.Length;
             var arr = new float[sizeof(InspectLineParamsExt) * LineParamsExt.Length / 4];
-            fixed (void* ptr_ = &LineParamsExt[0])
-            fixed (void* ptr2_ = &arr[0])
+            fixed (void* sourcePtr = &LineParamsExt[0])
+            fixed (void* targetPtr = &arr[0])
             {
-                var span = new Span<InspectLineParamsExt>(ptr_, LineParamsExt.Length);
-                var span2 = new Span<InspectLineParamsExt>(ptr2_, LineParamsExt.Length);
-                span.CopyTo(span2);
+                var source = new Span<InspectLineParamsExt>(sourcePtr, LineParamsExt.Length);
+                var target = new Span<InspectLineParamsExt>(targetPtr, LineParamsExt.Length);
+                source.CopyTo(target);
             }
 
             return arr;
