@@ -157,9 +157,9 @@ namespace Utility
             // On a key collision the previous item is disposed and replaced. A match that is still
             // holding the old item then hits its IsDisposed checks. The method returns true in
             // every case.
-            _layerItems.AddOrUpdate(layerItem.FullName, (_) => layerItem, (_, protectedObj) =>
+            _layerItems.AddOrUpdate(layerItem.FullName, (_) => layerItem, (_, oldItem) =>
             {
-                protectedObj.Dispose();
+                oldItem.Dispose();
                 return layerItem;
             });
             return true;
@@ -223,8 +223,8 @@ namespace Utility
             // A resized copy is made only when a ratio differs from 1 by more than 1e-5. In that
             // case the flag also tells the finally block to dispose the copy; the caller's bitmap
             // is never disposed.
-            bool num = Math.Abs(ScaleRatioX - 1f) > 1E-05 || Math.Abs(ScaleRatioY - 1f) > 1E-05;
-            IBitmapData dtSampleAdjust = num ? Processor.CvResize(dtSample, ScaleRatioX, ScaleRatioY) : dtSample;
+            bool rescaled = Math.Abs(ScaleRatioX - 1f) > 1E-05 || Math.Abs(ScaleRatioY - 1f) > 1E-05;
+            IBitmapData dtSampleAdjust = rescaled ? Processor.CvResize(dtSample, ScaleRatioX, ScaleRatioY) : dtSample;
             try
             {
                 using ColorExtractContext colorExtractContext = new(dtSampleAdjust, thresh, overrideColor, RemoveVerLine);
@@ -235,8 +235,8 @@ namespace Utility
                 res.TotalLayers = items.Length;
                 res.NumberOfItems2Adjust = NumberOfItems2Adjust;
                 res.OutboxTuningAcc = OutboxTuningAcc;
-                Stopwatch get_timekeeper = new Stopwatch();
-                get_timekeeper.Restart();
+                Stopwatch stopwatch = new Stopwatch();
+                stopwatch.Restart();
 
                 CoefMatchResult[] coef_matches;
 
@@ -251,21 +251,21 @@ namespace Utility
                         LayerItem layerItem = items[i];
                         coef_matches[i] = new CoefMatchResult(layerItem.FullName, 0.999999f);
                     }
-                    get_timekeeper.Stop();
-                    res.SetCoefMatchResult(coef_matches, get_timekeeper.Elapsed);
+                    stopwatch.Stop();
+                    res.SetCoefMatchResult(coef_matches, stopwatch.Elapsed);
                 }
                 else
                 {
                     coef_matches = CoefMatchResults(items, colorExtractContext, cancellationToken);
-                    get_timekeeper.Stop();
-                    res.SetCoefMatchResult(coef_matches, get_timekeeper.Elapsed);
+                    stopwatch.Stop();
+                    res.SetCoefMatchResult(coef_matches, stopwatch.Elapsed);
                 }
 
                 if (cancellationToken.IsCancellationRequested)
                 {
                     return ActionResultValue<ClassifySampleResult>.CreateFault(-101, "CancellationRequested", null);
                 }
-                get_timekeeper.Restart();
+                stopwatch.Restart();
 
                 // SortedList rejects duplicate keys, so ties are nudged below. The BoardMatchRate,
                 // or 1.0 for an OCR-confirmed match, is the sort key.
@@ -273,7 +273,7 @@ namespace Utility
                 // Candidates scoring below half of the first correlation rate end the fine pass.
                 // For example, with a first rate of 0.92 the limit is 0.46.
                 float rateLimitValue = coef_matches.Length > 0 ? coef_matches[0].CoefMatchRate / 2 : 0f;
-                int tempIndex = -1;
+                int bestIndex = -1;
                 float maxValue = 0.0f;
                 /*获取细匹配的内容,并分析出合格的*/
                 for (int i = 0; i < Math.Min(res.CoefMatchResult.Count, NumberOfItems2Adjust); i++)
@@ -310,27 +310,27 @@ namespace Utility
                     }
                     BoardMatchResult board_match = actionResult.Data;
                     //肯定匹配的优先
-                    float tempValue = board_match.OcrMatched ? 1.0f : board_match.BoardMatchRate;
-                    // tempIndex records the position in the correlation ranking of the best fine
+                    float sortKey = board_match.OcrMatched ? 1.0f : board_match.BoardMatchRate;
+                    // bestIndex records the position in the correlation ranking of the best fine
                     // match, before any tie nudging. It stays -1 if nothing qualified.
-                    if (tempValue > maxValue)
+                    if (sortKey > maxValue)
                     {
-                        maxValue = tempValue;
-                        tempIndex = i;
+                        maxValue = sortKey;
+                        bestIndex = i;
                     }
                     // Ties are shifted down by 0.00001 until the key is free. For example, two
                     // matches at 0.95 become 0.95 and 0.94999.
-                    while (board_matches.ContainsKey(tempValue))
-                        tempValue -= 0.00001f;
-                    board_matches.Add(tempValue, board_match);
+                    while (board_matches.ContainsKey(sortKey))
+                        sortKey -= 0.00001f;
+                    board_matches.Add(sortKey, board_match);
                     if (board_match.OcrMatched)
                     {
                         break;
                     }
                 }
-                get_timekeeper.Stop();
+                stopwatch.Stop();
                 //找出合适的
-                res.CoefIndex = tempIndex;
+                res.CoefIndex = bestIndex;
                 // When several board matches are almost equal, the label score decides. Matches
                 // within LabelSortDiff of the first BoardMatchRate are re-sorted by
                 // LabelMatchRate, and the rest keep their order after them.
@@ -361,11 +361,11 @@ namespace Utility
                     // n is the first index not taken into the label sort, so Skip(n) appends
                     // exactly the remaining board matches without duplicates.
                     ret.AddRange(board_matches.Values.Skip(n));
-                    res.SetBoardMatchResult(ret,get_timekeeper.Elapsed);
+                    res.SetBoardMatchResult(ret,stopwatch.Elapsed);
                 }
                 else
                 {
-                    res.SetBoardMatchResult(board_matches.Values,get_timekeeper.Elapsed);
+                    res.SetBoardMatchResult(board_matches.Values,stopwatch.Elapsed);
                 }
                 if (res.Success)
                 {
@@ -414,7 +414,7 @@ namespace Utility
             {
                 // Only the resized copy created above is disposed. When no rescale happened,
                 // dtSampleAdjust is the caller's image and must stay alive.
-                if (num)
+                if (rescaled)
                     dtSampleAdjust.Dispose();
             }            
         }
@@ -429,8 +429,8 @@ namespace Utility
                 return ActionResultValue<ClassifySampleResult>.CreateFault(-1, "资料不存在");
             // Same rescale rule as ClassifySample: the copy exists only when a ratio differs from
             // 1, and the finally block disposes only that copy.
-            bool num = Math.Abs(ScaleRatioX - 1f) > 1E-05 || Math.Abs(ScaleRatioY - 1f) > 1E-05;
-            IBitmapData dtSampleAdjust = num ? Processor.CvResize(dtSample, ScaleRatioX, ScaleRatioY) : dtSample;
+            bool rescaled = Math.Abs(ScaleRatioX - 1f) > 1E-05 || Math.Abs(ScaleRatioY - 1f) > 1E-05;
+            IBitmapData dtSampleAdjust = rescaled ? Processor.CvResize(dtSample, ScaleRatioX, ScaleRatioY) : dtSample;
             try
             {
                 PointF offsetXY = new PointF
@@ -465,7 +465,7 @@ namespace Utility
             }
             finally
             {
-                if (num)
+                if (rescaled)
                     dtSampleAdjust?.Dispose();
             }           
         }
@@ -478,32 +478,31 @@ namespace Utility
         /// </summary>
         private CoefMatchResult[] CoefMatchResults(LayerItem[] layerItems, ColorExtractContext colorExtractContext, CancellationToken cancellationToken)
         {
-            int[] array = _scaleLevels;
             ParallelOptions parallelOptions = new ParallelOptions()
             {
                 MaxDegreeOfParallelism = CoefParallelism > 0 ? CoefParallelism : -1,
                 CancellationToken = cancellationToken
             };
             SortedList<double, CoefMatchResult> coef_matches = new SortedList<double, CoefMatchResult>(DefaultComparer<double>.Desc);
-            List<LayerItem> gList = new List<LayerItem>(layerItems);
+            List<LayerItem> survivors = new List<LayerItem>(layerItems);
             List<Tuple<CoefMatchResult, LayerItem>> temp_coef_matches = new List<Tuple<CoefMatchResult, LayerItem>>();
             // With a single scale level the multiplier is 0, so every score above 1e-4 survives
             // the one pass.
             float coefRate = _scaleLevels.Length > 1 ? CoefKickRate : 0f;
-            foreach (int scaleLevel in array)
+            foreach (int scaleLevel in _scaleLevels)
             {
                 if (cancellationToken.IsCancellationRequested)
                 {
                     break;
                 }
                 // Cancellation throws OperationCanceledException from Parallel.ForEach before
-                // gList and coef_matches are reset. The previous level's survivors are therefore
+                // survivors and coef_matches are reset. The previous level's survivors are therefore
                 // kept as the result, and the loop then ends at its next check.
                 try
                 {
                     float maxCoefMatchRate = 0.0f;
                     temp_coef_matches.Clear();
-                    Parallel.ForEach(gList, parallelOptions, layerItem =>
+                    Parallel.ForEach(survivors, parallelOptions, layerItem =>
                     {
                         if (cancellationToken.IsCancellationRequested)
                             return;
@@ -525,7 +524,7 @@ namespace Utility
                             temp_coef_matches.Add(new Tuple<CoefMatchResult, LayerItem>(coef_match, layerItem));
                         }
                     });
-                    gList.Clear();
+                    survivors.Clear();
                     coef_matches.Clear();
                     // For example, a best score of 0.95 with CoefKickRate 0.88 gives a cut of
                     // 0.836, so a layer at 0.80 is not correlated at the next level.
@@ -535,22 +534,21 @@ namespace Utility
                         CoefMatchResult coef_match = tuple.Item1;
                         if (coef_match.CoefMatchRate < temp_match_rate)
                             continue;
-                        gList.Add(tuple.Item2);
+                        survivors.Add(tuple.Item2);
 
                         // Ties are shifted upward here, unlike the downward shift in
                         // ClassifySample. Either way, SortedList gets a unique key.
-                        var tempValue = coef_match.CoefMatchRate;
-                        while (coef_matches.ContainsKey(tempValue))
-                            tempValue += 0.00001f;
-                        coef_matches.Add(tempValue, coef_match);
+                        var sortKey = coef_match.CoefMatchRate;
+                        while (coef_matches.ContainsKey(sortKey))
+                            sortKey += 0.00001f;
+                        coef_matches.Add(sortKey, coef_match);
                     }
                 }
-                catch (System.OperationCanceledException)
+                catch (OperationCanceledException)
                 {
                 }
             }
-            CoefMatchResult[] _Ret = coef_matches.Select(d => d.Value).ToArray();
-            return _Ret;
+            return coef_matches.Select(d => d.Value).ToArray();
         }
         /// <summary>
         /// Finds the sample outline for the layer's colour and refines it against the reference
@@ -571,22 +569,22 @@ namespace Utility
             {
                 Rectangle outBox = outBoxRes.Data.ROI;
                 float angle = outBoxRes.Data.Angle;
-                int v1 = Math.Min(layerItem.OutBoxThumbnail.Width, layerItem.OutBoxThumbnail.Height);
-                int v2 = Math.Min(outBox.Width, outBox.Height);
+                int referenceShortSide = Math.Min(layerItem.OutBoxThumbnail.Width, layerItem.OutBoxThumbnail.Height);
+                int sampleShortSide = Math.Min(outBox.Width, outBox.Height);
                 // Rejects outlines whose short side is under half the reference's. For example, a
                 // reference short side of 400 needs at least 200 in the sample.
-                if (v2 < v1 / 2)
+                if (sampleShortSide < referenceShortSide / 2)
                     return ActionResultValue<BoardMatchResult[]>.CreateFault(-1, "outbox size is too small.");
                 int[] angleArray = { 0, 90, 180, 270 };
                 if (rotation == SpecifiedRotation.Auto)
                 {
-                    SortedList<float, int> leftIndex = new SortedList<float, int>(DefaultComparer<float>.Desc);
-                    BoardMatchResult[] leftResults = new BoardMatchResult[4];
+                    SortedList<float, int> rotationRanking = new SortedList<float, int>(DefaultComparer<float>.Desc);
+                    BoardMatchResult[] rotationResults = new BoardMatchResult[angleArray.Length];
                     for (int i = 0; i < angleArray.Length; i++)
                     {
                         if (cancellationToken.IsCancellationRequested)
                             return ActionResultValue<BoardMatchResult[]>.CreateFault(-101, "CancellationRequested");
-                        float tempAngle = angle + angleArray[i];
+                        float candidateAngle = angle + angleArray[i];
                         Rectangle candidateRect;
                         switch (i)
                         {
@@ -601,23 +599,23 @@ namespace Utility
                                 candidateRect = outBox;
                                 break;
                         }
-                        ActionResultValue<BoardMatchResult> actionResult = OutboxTuning(layerItem, candidateRect, tempAngle, colorExtractContext, promotePrecise);
+                        ActionResultValue<BoardMatchResult> actionResult = OutboxTuning(layerItem, candidateRect, candidateAngle, colorExtractContext, promotePrecise);
                         // A failure at any one angle aborts the whole Auto search rather than
                         // skipping that angle.
                         if (!actionResult.Success)
                             return ActionResultValue<BoardMatchResult[]>.CreateFault(actionResult.Code, actionResult.Message, actionResult.Exception);
-                        leftResults[i] = actionResult.Data;
+                        rotationResults[i] = actionResult.Data;
                         // The rescale offset is added to the refined outline here and in the
                         // fixed-rotation branch, so both return it in original coordinates.
-                        leftResults[i].OutBox = new Rectangle((int)Math.Round(leftResults[i].OutBox.X + offsetXY.X), (int)Math.Round(leftResults[i].OutBox.Y + offsetXY.Y), leftResults[i].OutBox.Width, leftResults[i].OutBox.Height);
-                        float tempValue = leftResults[i].BoardMatchRate;
-                        while (leftIndex.ContainsKey(tempValue))
-                            tempValue += 0.00001f;
-                        leftIndex.Add(tempValue, i);
+                        rotationResults[i].OutBox = new Rectangle((int)Math.Round(rotationResults[i].OutBox.X + offsetXY.X), (int)Math.Round(rotationResults[i].OutBox.Y + offsetXY.Y), rotationResults[i].OutBox.Width, rotationResults[i].OutBox.Height);
+                        float sortKey = rotationResults[i].BoardMatchRate;
+                        while (rotationRanking.ContainsKey(sortKey))
+                            sortKey += 0.00001f;
+                        rotationRanking.Add(sortKey, i);
                     }
                     // Returns the two highest-rated rotations. BoardMatches compares them to
                     // decide whether a label check is needed to separate them.
-                    return ActionResultValue<BoardMatchResult[]>.CreateSuccess(new BoardMatchResult[] { leftResults[leftIndex.Values[0]], leftResults[leftIndex.Values[1]] });
+                    return ActionResultValue<BoardMatchResult[]>.CreateSuccess(new BoardMatchResult[] { rotationResults[rotationRanking.Values[0]], rotationResults[rotationRanking.Values[1]] });
                 }
                 else
                 {
@@ -626,22 +624,22 @@ namespace Utility
                     // The enum's numeric value minus one indexes angleArray, so value 1 selects 0°
                     // and value 4 selects 270°.
                     int index = (int)rotation - 1;
-                    float tempAngle = angle + angleArray[index];
-                    Rectangle outBox2;
+                    float candidateAngle = angle + angleArray[index];
+                    Rectangle candidateRect;
                     switch (index)
                     {
                         case 0:
                         case 2:
-                            outBox2 = outBox;
+                            candidateRect = outBox;
                             break;
                         case 1:
                         case 3:
-                            outBox2 = new Rectangle((int)(outBox.X + (outBox.Width / 2f) - (outBox.Height / 2f)), (int)(outBox.Y + (outBox.Height / 2f) - (outBox.Width / 2f)), outBox.Height, outBox.Width);
+                            candidateRect = new Rectangle((int)(outBox.X + (outBox.Width / 2f) - (outBox.Height / 2f)), (int)(outBox.Y + (outBox.Height / 2f) - (outBox.Width / 2f)), outBox.Height, outBox.Width);
                             break;
                         default:
                             throw new ArgumentOutOfRangeException(nameof(rotation), $"{rotation}");
                     }
-                    ActionResultValue<BoardMatchResult> actionResult = OutboxTuning(layerItem, outBox2, tempAngle, colorExtractContext, promotePrecise);
+                    ActionResultValue<BoardMatchResult> actionResult = OutboxTuning(layerItem, candidateRect, candidateAngle, colorExtractContext, promotePrecise);
                     if (actionResult.Success)
                         actionResult.Data.OutBox = new Rectangle((int)Math.Round(actionResult.Data.OutBox.X + offsetXY.X), (int)Math.Round(actionResult.Data.OutBox.Y + offsetXY.Y), actionResult.Data.OutBox.Width, actionResult.Data.OutBox.Height);
                     return !actionResult.Success ? ActionResultValue<BoardMatchResult[]>.CreateFault(actionResult.Code, actionResult.Message, actionResult.Exception) : ActionResultValue<BoardMatchResult[]>.CreateSuccess(new BoardMatchResult[] { actionResult.Data });
@@ -665,11 +663,11 @@ namespace Utility
             int loopCount = 2;
             int validIndex = -1;
             float maxMatchRate = 0f;
-            float rDiff = Math.Abs(matchResult.Data[1].BoardMatchRate - matchResult.Data[0].BoardMatchRate);
+            float rateDiff = Math.Abs(matchResult.Data[1].BoardMatchRate - matchResult.Data[0].BoardMatchRate);
             // The second rotation is only worth reading when the two rates are within
             // Rotation180Diff and the layer has a label region. For example, 0.930 against 0.928
             // differs by 0.002, which at the default of 0.0025 leads to reading both.
-            if (rDiff > this.Rotation180Diff || layerItem.LabelRect.IsEmpty)
+            if (rateDiff > this.Rotation180Diff || layerItem.LabelRect.IsEmpty)
                 loopCount = 1;
 
             for (int i = 0; i < loopCount; i++)
@@ -687,17 +685,17 @@ namespace Utility
                     continue;
                 }
                 BoardLabelOcrResult ocrResult = labelResult.Data;
-                var mm = layerItem.FullName.ToUpper().Replace("_PANELA", string.Empty).Replace("_PANELB", string.Empty);
+                var layerName = layerItem.FullName.ToUpper().Replace("_PANELA", string.Empty).Replace("_PANELB", string.Empty);
                 matchResult.Data[i].LabelMatchRate = ocrResult.LabelMatchRate;
                 if (!string.IsNullOrWhiteSpace(ocrResult.LabelText))
                 {
-                    var o = ocrResult.LabelText.ToUpper().Replace('O', '0').Replace("o", "0").Replace("I", "1").Replace("l", "1").Replace("i", "1");
-                    var m = mm.Replace('O', '0').Replace('o', '0').Replace("I", "1").Replace("i", "1").Split('/');
-                    matchResult.Data[i].LabelText = o;
+                    var labelText = ocrResult.LabelText.ToUpper().Replace('O', '0').Replace("o", "0").Replace("I", "1").Replace("l", "1").Replace("i", "1");
+                    var nameTokens = layerName.Replace('O', '0').Replace('o', '0').Replace("I", "1").Replace("i", "1").Split('/');
+                    matchResult.Data[i].LabelText = labelText;
                     // Confirmation needs every token to appear somewhere in the normalised OCR
                     // text. For example, "XAB10 CD" contains both "AB10" and "CD", so the match is
                     // marked OcrMatched and returned at once.
-                    if (Array.TrueForAll(m, d => o.Contains(d)))
+                    if (Array.TrueForAll(nameTokens, d => labelText.Contains(d)))
                     {
                         matchResult.Data[i].OcrMatched = true;
                         return new ActionResultValue<BoardMatchResult>(matchResult.Data[i]);
@@ -734,35 +732,35 @@ namespace Utility
             if (Math.Min(layerItem.LabelRect.Width, layerItem.LabelRect.Height) < 15)
                 return ActionResultValue<BoardLabelOcrResult>.CreateFault(-4, "料号区尺寸过小");
             //旋转后的mark点source大小
-            LeBaiTu.Imaging.BitmapData markInfo = layerItem.LabelImage;
+            LeBaiTu.Imaging.BitmapData labelImage = layerItem.LabelImage;
 
             Rectangle sampleOutBox = boardMatchResult.OutBox;
             sampleOutBox.Offset(-(int)Math.Round(offsetXY.X), -(int)Math.Round(offsetXY.Y));
-            OutBox _outbox = layerItem.GetLabelRectInSample(sampleOutBox, boardMatchResult.OutBoxAngle);
-            Rectangle labelRect = _outbox.ROI;
+            OutBox labelBox = layerItem.GetLabelRectInSample(sampleOutBox, boardMatchResult.OutBoxAngle);
+            Rectangle labelRect = labelBox.ROI;
             // For example, a label ROI of (500, 300, 120, 40) becomes (350, 150, 420, 340) before
             // it is clipped to the image bounds.
             labelRect.Inflate(150, 150);//扩大切割区域，以免切到字符
             labelRect.Intersect(dtSample.GetRectangle());
             // After clipping at an image edge, the crop can become smaller than the template and
             // is rejected.
-            if (labelRect.Width < markInfo.Width || labelRect.Height < markInfo.Height)//确保切出来的区域比MarkPoint大，否则匹配会出错
+            if (labelRect.Width < labelImage.Width || labelRect.Height < labelImage.Height)//确保切出来的区域比MarkPoint大，否则匹配会出错
                 return ActionResultValue<BoardLabelOcrResult>.CreateFault(-5, "ROI范围错误");
             //用ROI从大图中切出需要识别的区域
-            using Bitmap sampleSubImage = GetSubGray(dtSample, labelRect, _outbox.Angle);
+            using Bitmap sampleSubImage = GetSubGray(dtSample, labelRect, labelBox.Angle);
 
-            float mark_match = Tools.findMarkDetail(sampleSubImage, markInfo.Scan0, markInfo.Width, markInfo.Stride, markInfo.Height, out PointF nearWorst, 1, layerItem.LabelMask != Rectangle.Empty);
+            float mark_match = Tools.findMarkDetail(sampleSubImage, labelImage.Scan0, labelImage.Width, labelImage.Stride, labelImage.Height, out PointF nearWorst, 1, layerItem.LabelMask != Rectangle.Empty);
             // A label-image score below 0.25 means the label region was not found, so OCR is
             // skipped.
             if (mark_match < 0.25f)
                 return ActionResultValue<BoardLabelOcrResult>.CreateFault(-4, "FindMarkMatchLow");
 
             using GDIBitmapAdapter imageHelper = BitmapHelper.CreateAdapter(sampleSubImage);
-            ActionResultValue<IOcrResult> ocr_render = ocrProvider.Detect(imageHelper);
+            ActionResultValue<IOcrResult> ocr_result = ocrProvider.Detect(imageHelper);
 
             // A missing OCR result gives empty text. The label score is still reported, so
             // BoardMatches can rank by it.
-            return new ActionResultValue<BoardLabelOcrResult>(new BoardLabelOcrResult() { LabelMatchRate = mark_match, LabelText = ocr_render.Data?.Text ?? string.Empty });
+            return new ActionResultValue<BoardLabelOcrResult>(new BoardLabelOcrResult() { LabelMatchRate = mark_match, LabelText = ocr_result.Data?.Text ?? string.Empty });
         }
 
         /// <summary>
@@ -821,7 +819,7 @@ namespace Utility
             IBitmapData thumbnail = layerItem.GetThumbnail(scale);
             // The reference outline is scaled down by integer division to thumbnail coordinates.
             // For example, (400, 200, 1000, 600) at scale 4 becomes (100, 50, 250, 150).
-            int[] oArray = new int[4]
+            int[] thumbOutBox = new int[4]
             {
                 layerItem.OutBoxThumbnail.X / scale,
                 layerItem.OutBoxThumbnail.Y/scale,
@@ -834,7 +832,7 @@ namespace Utility
             IBitmapData sampleGray = sampleGrayRes.Data;
             float coef = DllInvoke.getMatchCoefDll(sampleGray.Scan0, sampleGray.Width, sampleGray.Stride, sampleGray.Height,
                 thumbnail.Scan0, thumbnail.Width, thumbnail.Stride, thumbnail.Height,
-                oArray, layerItem.OutBoxAngle, scale, 1);
+                thumbOutBox, layerItem.OutBoxAngle, scale, 1);
             // A score of exactly 1 is treated as an error result of the native call, so that layer
             // drops out of this level.
             return coef == 1f ? ActionResultValue<CoefMatchResult>.CreateFault(-1, "错误") : (new ActionResultValue<CoefMatchResult>(new CoefMatchResult(layerItem.FullName, coef)));
