@@ -479,25 +479,25 @@ namespace Utility
 		{
 			// The output takes the ROI size but copies the pixel format of the source, and it is
 			// filled by the grey crop routines.
-			LeBaiTu.Imaging.BitmapData stbmpGray8 = new LeBaiTu.Imaging.BitmapData(ROI.Width, ROI.Height, bitmapData.PixelFormat, true);
+			LeBaiTu.Imaging.BitmapData subImage = new LeBaiTu.Imaging.BitmapData(ROI.Width, ROI.Height, bitmapData.PixelFormat, true);
 
 			if (Math.Abs(Angle) < 0.01)
 			{
 				getSubGrayDll(bitmapData.Scan0,
 					bitmapData.Width, bitmapData.Stride, bitmapData.Height,
-					stbmpGray8.Scan0,
-					stbmpGray8.Width, stbmpGray8.Stride, stbmpGray8.Height, ROI.X, ROI.Y);
+					subImage.Scan0,
+					subImage.Width, subImage.Stride, subImage.Height, ROI.X, ROI.Y);
 			}
 
 			else
 			{
 				getSubGray1Dll(bitmapData.Scan0,
 					bitmapData.Width, bitmapData.Stride, bitmapData.Height,
-					stbmpGray8.Scan0,
-					stbmpGray8.Width, stbmpGray8.Stride, stbmpGray8.Height, ROI.X + ROI.Width / 2f, ROI.Y + ROI.Height / 2f, Angle);
+					subImage.Scan0,
+					subImage.Width, subImage.Stride, subImage.Height, ROI.X + ROI.Width / 2f, ROI.Y + ROI.Height / 2f, Angle);
 			}
 
-			return stbmpGray8;
+			return subImage;
 
 		}
 
@@ -562,13 +562,13 @@ namespace Utility
 			}
 
 			Gray = new Bitmap(Bayer.Width, Bayer.Height, PixelFormat.Format8bppIndexed);
-			System.Drawing.Imaging.BitmapData BDDIB = Gray.LockBits(new Rectangle(0, 0, Gray.Width, Gray.Height), ImageLockMode.ReadWrite, Gray.PixelFormat);
+			System.Drawing.Imaging.BitmapData BDGray = Gray.LockBits(new Rectangle(0, 0, Gray.Width, Gray.Height), ImageLockMode.ReadWrite, Gray.PixelFormat);
 			System.Drawing.Imaging.BitmapData BDBayer = Bayer.LockBits(new Rectangle(0, 0, Bayer.Width, Bayer.Height), ImageLockMode.ReadWrite, Bayer.PixelFormat);
-			Bayer2Gray((int)Type, (int)WhichChannel,BDBayer.Scan0, BDBayer.Stride, BDDIB.Scan0, BDDIB.Stride, BDBayer.Width, BDBayer.Height, UseCuda);
+			Bayer2Gray((int)Type, (int)WhichChannel,BDBayer.Scan0, BDBayer.Stride, BDGray.Scan0, BDGray.Stride, BDBayer.Width, BDBayer.Height, UseCuda);
 
 
 			Bayer.UnlockBits(BDBayer);
-			Gray.UnlockBits(BDDIB);
+			Gray.UnlockBits(BDGray);
 			return true;
 		}
 
@@ -947,14 +947,14 @@ namespace Utility
 		public static void getLayerFromDIB(IntPtr DIB, IntPtr Gray, int Width, int StrideGray, int Height, byte V1, byte V2, byte V3, byte Err1, byte Err2, byte Err3, bool UseCUDA)
 		{
 			
-			// zeroCount ends up as the number of non-zero thresholds, from 0 to 3.
-			int zeroCount = 0;
-			if (V1 > 0) zeroCount++;
-			if (V2 > 0) zeroCount++;
-			if (V3 > 0) zeroCount++;
+			// nonZeroCount ends up as the number of non-zero thresholds, from 0 to 3.
+			int nonZeroCount = 0;
+			if (V1 > 0) nonZeroCount++;
+			if (V2 > 0) nonZeroCount++;
+			if (V3 > 0) nonZeroCount++;
 			// With two or more non-zero values, the full layer routine runs with colour type 2.
 			// For example, V1 = 50, V3 = 80 takes this path.
-			if (zeroCount > 1)
+			if (nonZeroCount > 1)
 			{
 				getLayerFromDIBDll(DIB, Gray, Width, StrideGray, Height, V1, V2, V3, 2, Err1, Err2, Err3, UseCUDA);
 			}
@@ -1137,11 +1137,11 @@ namespace Utility
 			}
 			// The CopperLayerColor fields supply the thresholds and tolerances. The mask therefore
 			// goes through the same non-zero-count dispatch as getLayerFromDIB.
-			Bitmap b = getLayerFromDIB(DIB, LayerColor.V1, LayerColor.V2, LayerColor.V3, LayerColor.Err1, LayerColor.Err2, LayerColor.Err3, UseCUDA);
-			if(b != null)
+			Bitmap layerMask = getLayerFromDIB(DIB, LayerColor.V1, LayerColor.V2, LayerColor.V3, LayerColor.Err1, LayerColor.Err2, LayerColor.Err3, UseCUDA);
+			if(layerMask != null)
 			{
-				getOutBox(b, Thresh, out OutBox, out OutBoxAngle);
-				b.Dispose();
+				getOutBox(layerMask, Thresh, out OutBox, out OutBoxAngle);
+				layerMask.Dispose();
 			}
 			return true;
 		}
@@ -1156,11 +1156,11 @@ namespace Utility
 			{
 				// Degrees are converted to radians. For example, (10, 0) rotated by 90 becomes
 				// about (0, 10).
-				double sita = angle / 180 * Math.PI;
+				double radians = angle / 180 * Math.PI;
 				double x0 = x;
 				double y0 = y;
-				double sinV = (Math.Sin(sita));
-				double cosV =(Math.Cos(sita));
+				double sinV = Math.Sin(radians);
+				double cosV = Math.Cos(radians);
 				x = cosV * x0 - sinV * y0;
 				y = sinV * x0 + cosV * y0;
 			}
@@ -1233,11 +1233,11 @@ namespace Utility
 		{
 			// Room for 10 positions, and that length is passed to the native routine as the limit.
 			float[] buff = new float[10];
-			int res = graspVertBlackLine(Image, Width, Stride, Height, LineWidth, buff, buff.Length);
+			int count = graspVertBlackLine(Image, Width, Stride, Height, LineWidth, buff, buff.Length);
 			// The result array has exactly the count the native routine returned, with the
 			// positions in the order they were written.
-			LinePos = new float[res];
-			for (int i = 0; i < res; i++)
+			LinePos = new float[count];
+			for (int i = 0; i < count; i++)
 				LinePos[i] = buff[i];
 		}
 
