@@ -209,17 +209,17 @@ namespace FlawInspector
 
             int[] checkROIs = new int[checkRoiVertCount * 2];
             int[] checkROIsVertNum = new int[checkRoIs.Length];
-            int tempVertNum = 0;
+            int vertOffset = 0;
             for (int i = 0; i < checkRoIs.Length; i++)
             {
                 checkROIsVertNum[i] = checkRoIs[i].Verts.Length;
                 for (int j = 0; j < checkROIsVertNum[i]; j++)
                 {
-                    checkROIs[(tempVertNum + j) * 2] = checkRoIs[i].Verts[j].X;
-                    checkROIs[(tempVertNum + j) * 2 + 1] = checkRoIs[i].Verts[j].Y;
+                    checkROIs[(vertOffset + j) * 2] = checkRoIs[i].Verts[j].X;
+                    checkROIs[(vertOffset + j) * 2 + 1] = checkRoIs[i].Verts[j].Y;
                 }
 
-                tempVertNum += checkROIsVertNum[i];
+                vertOffset += checkROIsVertNum[i];
             }
 
 
@@ -232,17 +232,17 @@ namespace FlawInspector
 
             int[] maskAreasArray = new int[maskAreaVertCount * 2];
             int[] maskAreasVertNum = new int[maskAreas.Length];
-            tempVertNum = 0;
+            vertOffset = 0;
             for (int i = 0; i < maskAreas.Length; i++)
             {
                 maskAreasVertNum[i] = maskAreas[i].Verts.Length;
                 for (int j = 0; j < maskAreasVertNum[i]; j++)
                 {
-                    maskAreasArray[(tempVertNum + j) * 2] = maskAreas[i].Verts[j].X;
-                    maskAreasArray[(tempVertNum + j) * 2 + 1] = maskAreas[i].Verts[j].Y;
+                    maskAreasArray[(vertOffset + j) * 2] = maskAreas[i].Verts[j].X;
+                    maskAreasArray[(vertOffset + j) * 2 + 1] = maskAreas[i].Verts[j].Y;
                 }
 
-                tempVertNum += maskAreasVertNum[i];
+                vertOffset += maskAreasVertNum[i];
             }
 
             //获取Mask, 注意roi的数据结构为 [x1,y1,...,xn,yn]，输出是CAD经过旋转后的mask，即CADBlockMask

@@ -351,10 +351,10 @@ namespace Utility
                         {
                             break;
                         }
-                        float tempLabelMatchRate = bm.LabelMatchRate;
-                        while (label_matches.ContainsKey(tempLabelMatchRate))
-                            tempLabelMatchRate -= 0.00001f;
-                        label_matches.Add(tempLabelMatchRate, bm);
+                        float sortKey = bm.LabelMatchRate;
+                        while (label_matches.ContainsKey(sortKey))
+                            sortKey -= 0.00001f;
+                        label_matches.Add(sortKey, bm);
                     }
                     List<BoardMatchResult> ret=new List<BoardMatchResult>(bml.Count);
                     ret.AddRange(label_matches.Values);
@@ -528,11 +528,11 @@ namespace Utility
                     coef_matches.Clear();
                     // For example, a best score of 0.95 with CoefKickRate 0.88 gives a cut of
                     // 0.836, so a layer at 0.80 is not correlated at the next level.
-                    float temp_match_rate = maxCoefMatchRate * coefRate;
+                    float cutMatchRate = maxCoefMatchRate * coefRate;
                     foreach (var tuple in temp_coef_matches)
                     {
                         CoefMatchResult coef_match = tuple.Item1;
-                        if (coef_match.CoefMatchRate < temp_match_rate)
+                        if (coef_match.CoefMatchRate < cutMatchRate)
                             continue;
                         survivors.Add(tuple.Item2);
 
